@@ -130,6 +130,15 @@ namespace Galdevio
         HeadPose_BlendShape_Vertex = 2,
     };
 
+    /// <summary>
+    /// The fitting parameters in Context3D: level is how far the fitter goes.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct ProcParams
+    {
+        public LevelOf3DProcess level;
+    }
+
     public static class Face3DLib
     {
         // 4

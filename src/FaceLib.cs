@@ -7,6 +7,17 @@ using System.IO.Compression;
 namespace Galdevio
 {
     /// <summary>
+    /// An 8-bit grey image for Detect: data points to width * height pixels, rows top to bottom.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public unsafe struct ImageData
+    {
+        public byte* data;
+        public int width;
+        public int height;
+    }
+
+    /// <summary>
     /// This is a managed facade over the native detector. Init must run before Detect, and Release
     /// frees what the native Init allocated.
     /// </summary>
