@@ -45,7 +45,8 @@ foreach (var file in args)
             }
         }
         face.GetEyeRotation(out var left, out var right);
-        Console.WriteLine($"    head position {face.HeadPose.position}, rotation {face.HeadPose.rotation}");
+        var pose = face.HeadPose;
+        Console.WriteLine($"    head position {pose.position}, rotation {pose.rotation}");
         Console.WriteLine($"    animation {string.Join(" ", animation.Select(w => w.ToString("F1")))}");
         Console.WriteLine($"    shape {string.Join(" ", shape.Select(w => w.ToString("F1")))}");
         Console.WriteLine($"    eyes {left} {right}");
