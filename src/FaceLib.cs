@@ -116,10 +116,14 @@ namespace Galdevio
             Load();
             fixed (byte* tm = context.modelPath.folderPath)
             {
-                // Each char is copied as its low byte, so only ASCII paths come through intact.
+                // Each char is copied as its low byte, so only ASCII paths come through intact. The
+                // path and its terminator must fit, as in Face3DLib.Init.
+                if (context.InitPath.Length > 259)
+                    throw new ArgumentException("InitPath is longer than 259 characters.");
                 for (int i = 0; i < context.InitPath.Length; i++) {
                     tm[i] = (byte)context.InitPath[i];
                 }
+                tm[context.InitPath.Length] = 0;
             }
 
             ModelLib.GetFaceModelPath(out string faceModelPath);

@@ -34,10 +34,18 @@ public class FaceTests
     [Fact]
     public void InitUnpacksTheFaceModelIntoInitPathAndKeepsMaxCount()
     {
-        var context = Started(4);
+        var context = Started(4, Path.Combine(Directory.CreateTempSubdirectory().FullName, "facemodel"));
         var model = Path.Combine(AppContext.BaseDirectory, "Resources/Galdevio/facemodel/face_detector.bytes");
         Assert.Equal(File.ReadAllBytes(model), File.ReadAllBytes(Path.Combine(context.InitPath, "face_detector")));
         Assert.Equal(4, context.maxCount);
+
+        // Again on the same context: a shorter path ends where it ends, and one that doesn't fit
+        // folderPath with its terminator is refused.
+        context.InitPath = Directory.CreateTempSubdirectory().FullName;
+        FaceLib.Init(ref context);
+        Assert.Equal(4, context.maxCount);
+        context.InitPath = new string('a', 260);
+        Assert.Throws<ArgumentException>(() => FaceLib.Init(ref context));
     }
 
     [Fact]
