@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using System.IO;
-using System.IO.Compression;
 
 namespace Galdevio
 {
