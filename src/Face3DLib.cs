@@ -93,10 +93,10 @@ namespace Galdevio
         /// </summary>
         public unsafe void GetAnimation(float* param)
         {
-            fixed (float* ttf = aniParamFloats)
+            fixed (float* weights = aniParamFloats)
             {
                 for (int i = 0; i < NumAnimationWeights; ++i)
-                    param[i] = ttf[i] * 100.0f;
+                    param[i] = weights[i] * 100.0f;
             }
         }
 
@@ -105,10 +105,10 @@ namespace Galdevio
         /// </summary>
         public unsafe void GetShape(float* param)
         {
-            fixed (float* ttf = shapeParamFloats)
+            fixed (float* weights = shapeParamFloats)
             {
                 for (int i = 0; i < NumShapeWeights; ++i)
-                    param[i] = ttf[i] * 100.0f;
+                    param[i] = weights[i] * 100.0f;
             }
         }
 

@@ -113,16 +113,16 @@ namespace Galdevio
         public static unsafe void Init(ref Context context)
         {
             Load();
-            fixed (byte* tm = context.modelPath.folderPath)
+            fixed (byte* tPath = context.modelPath.folderPath)
             {
                 // Each char is copied as its low byte, so only ASCII paths come through intact. The
                 // path and its terminator must fit, as in Face3DLib.Init.
                 if (context.InitPath.Length > 259)
                     throw new ArgumentException("InitPath is longer than 259 characters.");
                 for (int i = 0; i < context.InitPath.Length; i++) {
-                    tm[i] = (byte)context.InitPath[i];
+                    tPath[i] = (byte)context.InitPath[i];
                 }
-                tm[context.InitPath.Length] = 0;
+                tPath[context.InitPath.Length] = 0;
             }
 
             ModelLib.GetFaceModelPath(out string faceModelPath);
@@ -133,10 +133,10 @@ namespace Galdevio
             var files = Resources.LoadAll(modelPath);
             foreach (var file in files)
             {
-                var fileasy = Resources.Load(Path.Combine(modelPath, file.name)) as TextAsset;
+                var asset = Resources.Load(Path.Combine(modelPath, file.name)) as TextAsset;
                 try
                 {
-                    ModelLib.CreateBinary(context.InitPath, fileasy);
+                    ModelLib.CreateBinary(context.InitPath, asset);
                 }
 
                 catch (Exception e)
