@@ -81,10 +81,9 @@ namespace Galdevio
         private Quaternion Rotation { get { return modelView.transpose.rotation; } }
         /// <summary>
         /// Unity's indexer is column-major, so indices 3, 7 and 11 are m30, m31 and m32. This is
-        /// the translation stored in the last column of the native matrix. The Vector4 converts to
-        /// Vector3 and drops w.
+        /// the translation stored in the last column of the native matrix.
         /// </summary>
-        private Vector3 Position { get { Vector4 result = Vector4.zero; result[0] = modelView[3]; result[1] = modelView[7]; result[2] = modelView[11]; return result; } }
+        private Vector3 Position { get { return new Vector3(modelView[3], modelView[7], modelView[11]); } }
 
         /// <summary>
         /// The caller must supply room for at least NumAnimationWeights (16) floats, because

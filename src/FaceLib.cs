@@ -149,10 +149,10 @@ namespace Galdevio
             InitNative(ref context);
             if (context.maxCount == 0)
             {
-                Debug.LogError($"Current Face maxCount is 0 :( . Please Set maxCount you want and Start over");
+                Debug.LogError("Current Face maxCount is 0 :( . Please Set maxCount you want and Start over");
                 return;
             }
-            Debug.Log($@"Current maxCount : {context.maxCount}");
+            Debug.Log($"Current maxCount : {context.maxCount}");
         }
 
         public static void Release(ref Context context)
